@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Embedded
+{
+    sealed class LookupTable
+    {
+        /// <summary>
+        /// Static, so one table is shared by all; null until assigned.
+        /// </summary>
+        internal static Dictionary<string, int> Lookup;
+    }
+}

@@ -1,0 +1,10 @@
+namespace Embedded
+{
+    /// <summary>
+    /// Declares no members; sealed, so it cannot serve as a base class.
+    /// </summary>
+    sealed class Utility
+    {
+
+    }
+}
