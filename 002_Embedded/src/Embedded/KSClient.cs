@@ -15,6 +15,34 @@ namespace Embedded
 		public ProxyConnector()
 		{
 		}
+
+		/// <summary>
+		/// Asks the proxy on the client's open connection for a tunnel to host:port; afterwards the
+		/// same stream carries the chat connection.
+		/// </summary>
+		internal static void Connect(TcpClient client, string host, int port)
+		{
+			NetworkStream stream = client.GetStream();
+			byte[] request = Encoding.ASCII.GetBytes("CONNECT " + host + ":" + port + " HTTP/1.0\r\n\r\n");
+			stream.Write(request, 0, request.Length);
+			// Byte by byte, so nothing past the reply's blank line is taken from the chat stream.
+			StringBuilder reply = new StringBuilder();
+			while (!reply.ToString().EndsWith("\r\n\r\n"))
+			{
+				int next = stream.ReadByte();
+				if (next == -1)
+				{
+					throw new IOException("The proxy closed the connection.");
+				}
+				reply.Append((char)next);
+			}
+			string statusLine = reply.ToString().Split('\r')[0];
+			string[] status = statusLine.Split(' ');
+			if (status.Length < 2 || status[1] != "200")
+			{
+				throw new IOException("The proxy refused the connection: " + statusLine);
+			}
+		}
 	}
 }
 
@@ -37,6 +65,11 @@ namespace Embedded
 		}
 
 		internal static readonly byte[] payload;
+
+		internal static string Get(int index)
+		{
+			throw new NotSupportedException();
+		}
 	}
 }
 
@@ -130,6 +163,12 @@ namespace Embedded
 
 	internal sealed partial class StreamHelper
 	{
+		internal static byte[] ReadAll(Stream stream)
+		{
+			MemoryStream buffer = new MemoryStream();
+			stream.CopyTo(buffer);
+			return buffer.ToArray();
+		}
 	}
 }
 
@@ -980,7 +1019,7 @@ namespace KNLib
 			Disconnect();
 		}
 
-		private Color ParseColor(string value)
+		internal static Color ParseColor(string value)
 		{
 			int red = int.Parse(value.Split(new char[] { ',' })[0]);
 			int green = int.Parse(value.Split(new char[] { ',' })[1]);
