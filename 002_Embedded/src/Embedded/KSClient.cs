@@ -463,81 +463,91 @@ namespace KNLib
 
 		internal void RaisePopup(string message, string[] tokens)
 		{
-			if (popupHandler != null)
+			KSClient.PopupHandler handler = popupHandler;
+			if (handler != null)
 			{
-				popupHandler(this, message, tokens);
+				handler(this, message, tokens);
 			}
 		}
 
 		internal void RaisePing(string nick, string key)
 		{
-			if (pingHandler != null)
+			KSClient.PingHandler handler = pingHandler;
+			if (handler != null)
 			{
-				pingHandler(this, nick, key);
+				handler(this, nick, key);
 			}
 		}
 
 		internal void RaiseChannelLeave(User user)
 		{
-			if (channelLeaveHandler != null)
+			KSClient.ChannelLeaveHandler handler = channelLeaveHandler;
+			if (handler != null)
 			{
-				channelLeaveHandler(this, user);
+				handler(this, user);
 			}
 		}
 
 		internal void RaiseUserListReceive(List<User> userList)
 		{
-			if (userListReceiveHandler != null)
+			KSClient.UserListReceiveHandler handler = userListReceiveHandler;
+			if (handler != null)
 			{
-				userListReceiveHandler(this, userList);
+				handler(this, userList);
 			}
 		}
 
 		internal void RaiseChannelJoin(User user)
 		{
-			if (channelJoinHandler != null)
+			KSClient.ChannelJoinHandler handler = channelJoinHandler;
+			if (handler != null)
 			{
-				channelJoinHandler(this, user);
+				handler(this, user);
 			}
 		}
 
 		internal void RaiseTokenReceived(KSClient client, string token)
 		{
-			if (receivedHandler != null)
+			KSClient.ReceivedHandler handler = receivedHandler;
+			if (handler != null)
 			{
-				receivedHandler(client, token);
+				handler(client, token);
 			}
 		}
 
 		internal void RaisePublicMessage(string nick, string message)
 		{
-			if (publicMessageHandler != null)
+			KSClient.PublicMessageHandler handler = publicMessageHandler;
+			if (handler != null)
 			{
-				publicMessageHandler(this, nick, message);
+				handler(this, nick, message);
 			}
 		}
 
 		internal void RaisePrivateMessage(string fromNick, string toNick, string message)
 		{
-			if (privateMessageHandler != null)
+			KSClient.PrivateMessageHandler handler = privateMessageHandler;
+			if (handler != null)
 			{
-				privateMessageHandler(this, fromNick, toNick, message);
+				handler(this, fromNick, toNick, message);
 			}
 		}
 
 		internal void RaiseAction(string nick, string message)
 		{
-			if (actionHandler != null)
+			KSClient.ActionHandler handler = actionHandler;
+			if (handler != null)
 			{
-				actionHandler(this, nick, message);
+				handler(this, nick, message);
 			}
 		}
 
 		internal void RaiseDisconnect(KSClient client)
 		{
-			if (disconnectHandler != null)
+			KSClient.DisconnectHandler handler = disconnectHandler;
+			if (handler != null)
 			{
-				disconnectHandler(client);
+				handler(client);
 			}
 		}
 
@@ -659,6 +669,7 @@ namespace KNLib
 
 		public void Connect(ChatSystem ChatSystem)
 		{
+			Disconnect();
 			if (!this.IsConnected)
 			{
 				cipherKey = null;
@@ -671,6 +682,7 @@ namespace KNLib
 
 		public void Connect(ChatSystem ChatSystem, string proxyHost, int proxyPort)
 		{
+			Disconnect();
 			if (!this.IsConnected)
 			{
 				cipherKey = null;
@@ -686,13 +698,10 @@ namespace KNLib
 		{
 			if (tcpClient != null)
 			{
-				if (tcpClient.Connected)
-				{
-					tcpClient.Close();
-				}
-				receiveThread.Abort();
+				tcpClient.Close();
 				tcpClient = null;
 				loggedIn = false;
+				receiveThread.Abort();
 			}
 		}
 
@@ -717,8 +726,11 @@ namespace KNLib
 				}
 				token = token + StringTable.Get(102) + sessionKey;
 			}
-			byte[] array2 = AddLengthPrefix(applet.Parse(1, Encoding.UTF8.GetBytes(token)));
-			tcpClient.GetStream().Write(array2, 0, array2.Length);
+			lock (sendLock)
+			{
+				byte[] array2 = AddLengthPrefix(applet.Parse(1, Encoding.UTF8.GetBytes(token)));
+				tcpClient.GetStream().Write(array2, 0, array2.Length);
+			}
 		}
 
 		public void SendMessage(string Message)
@@ -742,13 +754,14 @@ namespace KNLib
 
 		private void ReceiveLoop()
 		{
-			tcpClient.GetStream().WriteByte(0);
+			NetworkStream stream = tcpClient.GetStream();
+			stream.WriteByte(0);
 			Send(StringTable.Get(115));
 			try
 			{
 				for (; ; )
 				{
-					string text = Encoding.UTF8.GetString(applet.Parse(2, ReadPacket(tcpClient.GetStream())));
+					string text = Encoding.UTF8.GetString(applet.Parse(2, ReadPacket(stream)));
 					string[] array = text.Split(new char[]
 					{
 						'\0'
@@ -807,7 +820,7 @@ namespace KNLib
 									}
 									catch (Exception)
 									{
-										continue;
+										break;
 									}
 									break;
 								case 2:
@@ -899,6 +912,7 @@ namespace KNLib
 									{
 										break;
 									}
+									currentUser = new User();
 									try
 									{
 										try
@@ -973,6 +987,7 @@ namespace KNLib
 									{
 										break;
 									}
+									currentUser = new User();
 									try
 									{
 										currentUser.Name = array[1];
@@ -1012,7 +1027,7 @@ namespace KNLib
 					RaiseTokenReceived(this, text);
 				}
 			}
-			catch (IOException)
+			catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
 			{
 				RaiseDisconnect(this);
 			}
@@ -1113,6 +1128,7 @@ namespace KNLib
 		private Applet applet;
 		private TcpClient tcpClient;
 		private Thread receiveThread;
+		private object sendLock = new object();
 		private byte[] cipherKey;
 		private string sessionKey;
 		private string pendingNickname;

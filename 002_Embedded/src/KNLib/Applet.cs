@@ -21,9 +21,16 @@ namespace KNLib
             if (!File.Exists(fileName))
             {
                 byte[] applet = Embedded.AppResources.applet;
-                FileStream file = File.Create(fileName);
-                file.Write(applet, 0, applet.Length);
-                file.Close();
+                try
+                {
+                    File.WriteAllBytes(fileName, applet);
+                }
+                catch (IOException)
+                {
+                    // A partial jar would be reused by the next start.
+                    File.Delete(fileName);
+                    throw;
+                }
             }
             new Thread(new ThreadStart(this.ShowSplash)).Start();
             System.Diagnostics.Process proc = new System.Diagnostics.Process();
@@ -46,7 +53,7 @@ namespace KNLib
             if (!File.Exists(appletPath))
             {
                 DialogResult res = MessageBox.Show("Did you mess something up \nKN_APPLET.jar was not found\nIs it located in the right place?", "Jollyfox", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                Environment.Exit(0);
+                Environment.Exit(1);
             }
 
             new Thread(new ThreadStart(this.ShowSplash)).Start();
@@ -72,6 +79,8 @@ namespace KNLib
         {
             Splash splash = new Splash();
             splash.Show();
+            // No message loop runs on this thread, so the form is painted once here.
+            splash.Refresh();
             Thread.Sleep(3000);
             splash.Dispose();
         }
@@ -106,7 +115,7 @@ namespace KNLib
             int result = 0;
             for (int i = 0; i < 4; i++)
             {
-                result += this.outgoing.ReadByte() << ((3 - i) * 8);
+                result += this.ReadByte() << ((3 - i) * 8);
             }
             return result;
         }
@@ -115,9 +124,21 @@ namespace KNLib
             byte[] buffer = new byte[length];
             for (int i = 0; i < length; i++)
             {
-                buffer[i] = (byte)this.outgoing.ReadByte();
+                buffer[i] = (byte)this.ReadByte();
             }
             return buffer;
+        }
+        /// <summary>
+        /// Throws when the helper has closed its output, so a cut-off reply is not read as data.
+        /// </summary>
+        private int ReadByte()
+        {
+            int value = this.outgoing.ReadByte();
+            if (value == -1)
+            {
+                throw new EndOfStreamException();
+            }
+            return value;
         }
     }
 }
