@@ -11,8 +11,8 @@ namespace KNLib
     public sealed class Applet
     {
         object locker;
-        Stream incoming;
-        Stream outgoing;
+        Stream helperInput;
+        Stream helperOutput;
 
         public Applet()
         {
@@ -40,11 +40,9 @@ namespace KNLib
             proc.StartInfo.RedirectStandardOutput = true;
             proc.StartInfo.UseShellExecute = false;
 
-            bool started = proc.Start();
-            // Naming is from the helper's side: requests go to its standard input, replies come
-            // from its standard output.
-            this.incoming = proc.StandardInput.BaseStream;
-            this.outgoing = proc.StandardOutput.BaseStream;
+            proc.Start();
+            this.helperInput = proc.StandardInput.BaseStream;
+            this.helperOutput = proc.StandardOutput.BaseStream;
             this.locker = new object();
         }
 
@@ -52,7 +50,7 @@ namespace KNLib
         {
             if (!File.Exists(appletPath))
             {
-                DialogResult res = MessageBox.Show("Did you mess something up \nKN_APPLET.jar was not found\nIs it located in the right place?", "Jollyfox", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("Did you mess something up \nKN_APPLET.jar was not found\nIs it located in the right place?", "Jollyfox", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Environment.Exit(1);
             }
 
@@ -65,9 +63,9 @@ namespace KNLib
             proc.StartInfo.RedirectStandardOutput = true;
             proc.StartInfo.UseShellExecute = false;
 
-            bool started = proc.Start();
-            this.incoming = proc.StandardInput.BaseStream;
-            this.outgoing = proc.StandardOutput.BaseStream;
+            proc.Start();
+            this.helperInput = proc.StandardInput.BaseStream;
+            this.helperOutput = proc.StandardOutput.BaseStream;
             this.locker = new object();
         }
 
@@ -91,23 +89,21 @@ namespace KNLib
         /// </summary>
         public byte[] Parse(byte action, byte[] buffer)
         {
-            byte[] result;
             lock (this.locker)
             {
-                this.incoming.WriteByte(action);
+                this.helperInput.WriteByte(action);
                 this.WriteInt32(buffer.Length);
-                this.incoming.Write(buffer, 0, buffer.Length);
-                this.incoming.Flush();
-                result = this.ReadBytes(this.ReadInt32());
+                this.helperInput.Write(buffer, 0, buffer.Length);
+                this.helperInput.Flush();
+                return this.ReadBytes(this.ReadInt32());
             }
-            return result;
         }
         private void WriteInt32(int value)
         {
             for (int i = 0; i < 4; i++)
             {
                 // Most significant byte first: 300 is sent as 00 00 01 2C.
-                this.incoming.WriteByte((byte)((value >> (3 - i) * 8) & 255));
+                this.helperInput.WriteByte((byte)((value >> (3 - i) * 8) & 255));
             }
         }
         private int ReadInt32()
@@ -133,7 +129,7 @@ namespace KNLib
         /// </summary>
         private int ReadByte()
         {
-            int value = this.outgoing.ReadByte();
+            int value = this.helperOutput.ReadByte();
             if (value == -1)
             {
                 throw new EndOfStreamException();
