@@ -472,8 +472,7 @@ namespace KNLib
 
 		private string GetHost(ChatSystem system)
 		{
-			ChatSystem chatSystem = system;
-			if (chatSystem == ChatSystem.COM)
+			if (system == ChatSystem.COM)
 			{
 				return StringTable.Get(47);
 			}
@@ -482,8 +481,7 @@ namespace KNLib
 
 		private int GetPort(ChatSystem system)
 		{
-			ChatSystem chatSystem = system;
-			switch (chatSystem)
+			switch (system)
 			{
 				case ChatSystem.DE:
 					return 2710;
@@ -550,21 +548,21 @@ namespace KNLib
 			{
 				if (sessionKey == null)
 				{
-					string[] array = token.Split(new char[]
+					string[] fields = token.Split(new char[]
 					{
 						'\0'
 					});
-					pendingChannel = array[1];
-					pendingNickname = array[2];
-					pendingPassword = array[3];
+					pendingChannel = fields[1];
+					pendingNickname = fields[2];
+					pendingPassword = fields[3];
 					return;
 				}
 				token = token + StringTable.Get(102) + sessionKey;
 			}
 			lock (sendLock)
 			{
-				byte[] array2 = AddLengthPrefix(applet.Parse(1, Encoding.UTF8.GetBytes(token)));
-				tcpClient.GetStream().Write(array2, 0, array2.Length);
+				byte[] packet = AddLengthPrefix(applet.Parse(1, Encoding.UTF8.GetBytes(token)));
+				tcpClient.GetStream().Write(packet, 0, packet.Length);
 			}
 		}
 
@@ -601,8 +599,8 @@ namespace KNLib
 					{
 						'\0'
 					});
-					string text2 = array[0];
-					if (text2 != null)
+					string typeName = array[0];
+					if (typeName != null)
 					{
 						if (LookupTable.Lookup == null)
 						{
@@ -621,7 +619,7 @@ namespace KNLib
 							LookupTable.Lookup = lookup;
 						}
 						int tokenType;
-						if (LookupTable.Lookup.TryGetValue(text2, out tokenType))
+						if (LookupTable.Lookup.TryGetValue(typeName, out tokenType))
 						{
 							switch (tokenType)
 							{
@@ -643,15 +641,15 @@ namespace KNLib
 									}
 									try
 									{
-										string text3 = array[1].Split(new char[]
+										string nick = array[1].Split(new char[]
 										{
 											'|'
 										})[0];
-										string text4 = array[1].Split(new char[]
+										string key = array[1].Split(new char[]
 										{
 											'|'
 										})[1];
-										RaisePing(text3, text4);
+										RaisePing(nick, key);
 									}
 									catch (Exception)
 									{
@@ -671,13 +669,13 @@ namespace KNLib
 										{
 											break;
 										}
-										string text5 = array[3].Trim();
-										if (text5.Length == 0)
+										string key = array[3].Trim();
+										if (key.Length == 0)
 										{
 											break;
 										}
-										cipherKey = Encoding.UTF8.GetBytes(text5);
-										sessionKey = array[1] + text5.Substring(1);
+										cipherKey = Encoding.UTF8.GetBytes(key);
+										sessionKey = array[1] + key.Substring(1);
 										if (pendingNickname != null)
 										{
 											Login(pendingNickname, pendingPassword, pendingChannel);
@@ -691,29 +689,29 @@ namespace KNLib
 										{
 											break;
 										}
-										ChatFormat[] array2 = Utility.ParseUserList(array);
+										ChatFormat[] entries = Utility.ParseUserList(array);
 										List<User> list = new List<User>();
-										for (int i = 0; i < array2.Length; i++)
+										for (int i = 0; i < entries.Length; i++)
 										{
 											User user = new User();
-											if (array2[i].Index.ToString() != StringTable.Get(165))
+											if (entries[i].Index.ToString() != StringTable.Get(165))
 											{
-												user.Age = array2[i].Index;
+												user.Age = entries[i].Index;
 											}
 											else
 											{
 												user.Age = 0;
 											}
-											user.Color = array2[i].TextColor;
-											if (array2[i].IsEnabled == true)
+											user.Color = entries[i].TextColor;
+											if (entries[i].IsEnabled == true)
 											{
 												user.Sex = StringTable.Get(170);
 											}
-											else if (array2[i].IsEnabled == false)
+											else if (entries[i].IsEnabled == false)
 											{
 												user.Sex = StringTable.Get(179);
 											}
-											user.Name = array2[i].Text;
+											user.Name = entries[i].Text;
 											list.Add(user);
 										}
 										RaiseUserListReceive(list);
@@ -879,68 +877,68 @@ namespace KNLib
 
 		private byte[] AddLengthPrefix(byte[] data)
 		{
-			int num = data.Length - 1;
-			byte[] array;
-			if (num < 128)
+			int lengthField = data.Length - 1;
+			byte[] prefix;
+			if (lengthField < 128)
 			{
-				array = new byte[]
+				prefix = new byte[]
 				{
-					(byte) num
+					(byte) lengthField
 				};
 			}
 			else
 			{
-				int num2 = 0;
-				while (32 << (num2 + 1 << 3) <= num)
+				int extraBytes = 0;
+				while (32 << (extraBytes + 1 << 3) <= lengthField)
 				{
-					num2++;
+					extraBytes++;
 				}
-				num2++;
-				array = new byte[num2 + 1];
-				array[0] = (byte)(num2 << 5 | 128 | (num & 31));
+				extraBytes++;
+				prefix = new byte[extraBytes + 1];
+				prefix[0] = (byte)(extraBytes << 5 | 128 | (lengthField & 31));
 				int i = 1;
-				while (i < array.Length)
+				while (i < prefix.Length)
 				{
-					array[i] = (byte)(num >> 8 * (i - 1) + 5);
+					prefix[i] = (byte)(lengthField >> 8 * (i - 1) + 5);
 					i++;
 				}
 			}
-			byte[] array2 = new byte[array.Length + data.Length];
-			array.CopyTo(array2, 0);
-			data.CopyTo(array2, array.Length);
-			return array2;
+			byte[] packet = new byte[prefix.Length + data.Length];
+			prefix.CopyTo(packet, 0);
+			data.CopyTo(packet, prefix.Length);
+			return packet;
 		}
 
 		private byte[] ReadPacket(Stream stream)
 		{
-			sbyte b = (sbyte)stream.ReadByte();
-			if (b == -1)
+			sbyte first = (sbyte)stream.ReadByte();
+			if (first == -1)
 			{
 				throw new IOException(StringTable.Get(195));
 			}
-			int num;
-			if (b >= 0)
+			int length;
+			if (first >= 0)
 			{
-				num = (int)(b + 1);
+				length = first + 1;
 			}
 			else
 			{
-				num = (int)((b & 31) + 1);
-				int num2 = (int)((b & 96) >> 5);
+				length = (first & 31) + 1;
+				int extraBytes = (first & 96) >> 5;
 				int j = 0;
-				while (j < num2)
+				while (j < extraBytes)
 				{
 					int next = stream.ReadByte();
 					if (next == -1)
 					{
 						throw new IOException(StringTable.Get(195));
 					}
-					num += next << (j << 3) + 5;
+					length += next << (j << 3) + 5;
 					j++;
 				}
 			}
 			MemoryStream buffer = new MemoryStream();
-			for (int i = 0; i < num; i++)
+			for (int i = 0; i < length; i++)
 			{
 				int read = stream.ReadByte();
 				if (read == -1)
