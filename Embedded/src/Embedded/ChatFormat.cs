@@ -5,19 +5,19 @@ namespace Embedded
 {
     struct ChatFormat
     {
-        public int Index;
+        public int Age;
         public string Text;
         public bool? IsEnabled;
         public char Symbol;
         public Color TextColor;
 
-        public ChatFormat(string text, bool? add, char chr, Color color)
+        public ChatFormat(string text, bool? isEnabled, char symbol, Color color)
         {
-            // Index starts at -1 for every value built with this constructor.
-            this.Index = -1;
+            // Age starts at -1 for every value built with this constructor.
+            this.Age = -1;
             this.Text = text;
-            this.IsEnabled = add;
-            this.Symbol = chr;
+            this.IsEnabled = isEnabled;
+            this.Symbol = symbol;
             this.TextColor = color;
         }
     }

@@ -41,7 +41,7 @@ namespace Embedded
                 int age;
                 if (nameAndAge.Length > 1 && int.TryParse(nameAndAge[1], out age))
                 {
-                    user.Index = age;
+                    user.Age = age;
                 }
                 users.Add(user);
             }

@@ -694,9 +694,9 @@ namespace KNLib
 										for (int i = 0; i < entries.Length; i++)
 										{
 											User user = new User();
-											if (entries[i].Index.ToString() != StringTable.Get(165))
+											if (entries[i].Age.ToString() != StringTable.Get(165))
 											{
-												user.Age = entries[i].Index;
+												user.Age = entries[i].Age;
 											}
 											else
 											{
