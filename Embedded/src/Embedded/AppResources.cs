@@ -1,7 +1,3 @@
-using System.Drawing;
-using System.IO.Compression;
-using System.Reflection;
-
 namespace Embedded
 {
 	using System.CodeDom.Compiler;
@@ -10,7 +6,6 @@ namespace Embedded
 	using System.Drawing;
 	using System.Globalization;
 	using System.Resources;
-	using System.Runtime;
 
 	[DebuggerNonUserCode]
 	[GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
@@ -27,8 +22,7 @@ namespace Embedded
 			{
 				if (object.ReferenceEquals(resourceMan, null))
 				{
-					ResourceManager resourceManager = new ResourceManager(StringTable.Get(1), typeof(AppResources).Assembly);
-					resourceMan = resourceManager;
+					resourceMan = new ResourceManager(StringTable.Get(1), typeof(AppResources).Assembly);
 				}
 				return resourceMan;
 			}
@@ -51,8 +45,7 @@ namespace Embedded
 		{
 			get
 			{
-				object @object = ResourceManager.GetObject(StringTable.Get(8), resourceCulture);
-				return (byte[])@object;
+				return (byte[])ResourceManager.GetObject(StringTable.Get(8), resourceCulture);
 			}
 		}
 
@@ -60,8 +53,7 @@ namespace Embedded
 		{
 			get
 			{
-				object @object = ResourceManager.GetObject(StringTable.Get(21), resourceCulture);
-				return (Bitmap)@object;
+				return (Bitmap)ResourceManager.GetObject(StringTable.Get(21), resourceCulture);
 			}
 		}
 

@@ -4,7 +4,6 @@ namespace Embedded
 {
 	using System.IO;
 	using System.Reflection;
-	using System.Runtime;
 
 	internal sealed partial class StringTable
 	{

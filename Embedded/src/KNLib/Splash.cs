@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Drawing;
-using System.Runtime;
 using System.Windows.Forms;
 using Embedded;
 

@@ -2,8 +2,6 @@ using System.Drawing;
 
 namespace KNLib
 {
-	using System.Runtime;
-
 	public sealed class User
 	{
 		private int age;
