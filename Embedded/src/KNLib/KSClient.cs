@@ -503,12 +503,9 @@ namespace KNLib
 		public void Connect(ChatSystem ChatSystem)
 		{
 			Disconnect();
-			if (!this.IsConnected)
-			{
-				cipherKey = null;
-				sessionKey = null;
-				pendingNickname = null;
-			}
+			cipherKey = null;
+			sessionKey = null;
+			pendingNickname = null;
 			tcpClient = new TcpClient(GetHost(ChatSystem), GetPort(ChatSystem));
 			StartReceiving();
 		}
@@ -516,12 +513,9 @@ namespace KNLib
 		public void Connect(ChatSystem ChatSystem, string proxyHost, int proxyPort)
 		{
 			Disconnect();
-			if (!this.IsConnected)
-			{
-				cipherKey = null;
-				sessionKey = null;
-				pendingNickname = null;
-			}
+			cipherKey = null;
+			sessionKey = null;
+			pendingNickname = null;
 			tcpClient = new TcpClient(proxyHost, proxyPort);
 			ProxyConnector.Connect(tcpClient, GetHost(ChatSystem), GetPort(ChatSystem));
 			StartReceiving();
